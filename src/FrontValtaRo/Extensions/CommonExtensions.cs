@@ -2,7 +2,7 @@ using System;
 
 namespace ValtaRo.Extensions
 {
-    public static class CommonExtenstions
+    public static class CommonExtensions
     {
         public static T[] SubArray<T>(this T[] data, int index, int length)
         {
