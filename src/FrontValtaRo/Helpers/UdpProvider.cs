@@ -69,23 +69,23 @@ namespace ValtaRo.Helpers
                 var currency = BitConverter.GetBytes(Settings.Default.BrisaroCurrency);
                 var userDataByte = Encoding.ASCII.GetBytes(userData).Take(100);
                 var body = actionId.Add(typeOperation).Concat(sumYs).Concat(currency).Concat(userDataByte).ToArray();
-                // Сама транзакция для отправки может меняться если randName не равен последнему
+                // Сама транзакция для отправки может меняться если iterator не равен последнему
                 var sourceMessage = body;
                 PosResponseModel response = null;
                 int countBadRequest = 0, countRequest = 0;
-                var randName = NextIterator();
+                var iterator = NextIterator();
                 while (countBadRequest <= Settings.Default.BrisaroMaxCountBadRequest &&
                        (response == null ||
                         response.Code == CodePosResponseEn.Busy ||
                         response.Code == CodePosResponseEn.InProgress ||
-                        !IterIsEqual(randName, response.Iterator)))
+                        !IterIsEqual(iterator, response.Iterator)))
                 {
-                    if (response == null || IterIsEqual(randName, response.Iterator))
+                    if (response == null || IterIsEqual(iterator, response.Iterator))
                     {
-                        randName = NextIterator();
+                        iterator = NextIterator();
                     }
 
-                    sourceMessage = randName.Concat(body).ToArray();
+                    sourceMessage = iterator.Concat(body).ToArray();
                     response = SendByUdp(sourceMessage);
                     if (response == null) countBadRequest++;
 
