@@ -35,8 +35,7 @@ namespace ValtaRo.Helpers
                 _printer = printer;
                 CountCurrentClients = 0;
                 _typeOperation = typeOperation;
-                IPAddress localAddr = IPAddress.Any;
-                Listener = new TcpListener(localAddr, port);
+                Listener = new TcpListener(IPAddress.Any, port);
                 Listener.Start();
                 _threadServer = new Thread(StartListen) {IsBackground = true};
                 _threadServer.Start();
